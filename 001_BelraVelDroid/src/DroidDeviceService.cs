@@ -1,0 +1,170 @@
+using System;
+using Android;
+using Android.App;
+using Android.Bluetooth;
+using Android.Content;
+using Android.Content.PM;
+using Android.Content.Res;
+using Android.Graphics;
+using Android.Locations;
+using Android.Media;
+using Android.Net;
+using Android.OS;
+using Android.Provider;
+using Android.Telephony;
+using Android.Views;
+using Android.Views.Animations;
+using Android.Views.InputMethods;
+using Android.Webkit;
+using Java.Util;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BelraVel.Droid
+{
+    public class DroidDeviceService : IDeviceService
+    {
+        public DroidDeviceService()
+        {
+        }
+
+        public Android.App.Activity Activity
+        {
+            get
+            {
+                return ServiceContainer.Resolve<Activity>();
+            }
+        }
+
+        public JObject CreateDeviceJson()
+        {
+            var statSD = new StatFs(ServiceContainer.Resolve<IPathService>().RootFolder);
+
+            long total = 0;
+            long free = 0;
+
+            if ((int)Android.OS.Build.VERSION.SdkInt >= 18)
+            {
+                var blockSize = statSD.BlockSizeLong;
+                total = statSD.BlockCountLong * statSD.BlockSizeLong;
+                free = statSD.AvailableBlocksLong * statSD.BlockSizeLong;
+                var freeBlocks = statSD.FreeBlocksLong;
+                var blockSize2 = statSD.BlockSizeLong;
+            }
+            else
+            {
+                total = (long)statSD.BlockCount * (long)statSD.BlockSize;
+                free = (long)statSD.AvailableBlocks * (long)statSD.BlockSize;
+                var freeBlocks = (long)statSD.FreeBlocks;
+                var blockSize2 = (long)statSD.BlockSize;
+            }
+            var j = JObject.FromObject(new
+            {
+                AppVersion,
+                InstallationId = ValueStorageService.DefaultService.InstallationId,
+                PushToken = ValueStorageService.DefaultService.PushToken,
+                Platform = Android.OS.Build.Hardware,
+                DeviceInfo = String.Format("{0} {1}", Android.OS.Build.Manufacturer, Android.OS.Build.Model).Replace("  ", " ").Trim(),
+                OsVersion = Android.OS.Build.VERSION.Release,
+                Idiom = Android.OS.Build.Device, 
+                Culture = Java.Util.Locale.Default.ToString(),
+                DisplayWidth = Activity.Resources.DisplayMetrics.WidthPixels,
+                DisplayHeight = Activity.Resources.DisplayMetrics.HeightPixels,
+                DisplayDensity = (int)Activity.Resources.DisplayMetrics.DensityDpi,
+                DensityRatio = Activity.Resources.DisplayMetrics.Density,
+                TotalStorage = total,
+                FreeStorage = free
+            });
+            return j;
+        }
+
+        public string AppVersion
+        {
+            get
+            {
+                return string.Format("{0}.{1}", Activity.PackageManager.GetPackageInfo(Activity.PackageName, 0).VersionName, Activity.PackageManager.GetPackageInfo(Activity.PackageName, 0).VersionCode);
+            }
+        }
+
+        public void ShowKeyboard()
+        {
+            Activity.RunOnUiThread(() =>
+            {
+                (Activity.GetSystemService(Context.InputMethodService) as InputMethodManager).ToggleSoftInput(ShowFlags.Forced, HideSoftInputFlags.ImplicitOnly);
+            });
+        }
+
+        public void HideKeyboard()
+        {
+            Activity.RunOnUiThread(() =>
+            {
+                var isMethodManager = (Activity.GetSystemService(Context.InputMethodService) as InputMethodManager);
+            });
+        }
+
+        public void ShowStatusBar(string style = "")
+        {
+            Activity.RunOnUiThread(() =>
+            {
+                Activity.Window.ClearFlags(WindowManagerFlags.Fullscreen);
+            });
+        }
+
+        public void HideStatusBar()
+        {
+            Activity.RunOnUiThread(() =>
+            {
+                Activity.Window.AddFlags(WindowManagerFlags.Fullscreen);
+            });
+        }
+
+        public void OpenUrlExternal(string url)
+        {
+            var intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(url));
+            Activity.RunOnUiThread(() =>
+            {
+                Activity.StartActivity(intent);
+            });
+        }
+
+        public void EnableScreenLock()
+        {
+        }
+
+        public void DisableScreenLock()
+        {
+        }
+
+        public NetworkStatus CurrentNetworkStatus
+        {
+            get
+            {
+                var cm = (Activity.GetSystemService("connectivity") as ConnectivityManager);
+                var ni = cm.ActiveNetworkInfo;
+                if (ni != null)   /* there is default network */
+                {
+                    if (ni.IsConnected)  /* and it's connected! */
+                    {
+                        switch (ni.Type)
+                        {
+                            case ConnectivityType.Wifi:
+                                return NetworkStatus.WiFi;
+                            case ConnectivityType.MobileDun:
+                            case ConnectivityType.Mobile:
+                                return NetworkStatus.Cellular;
+                            default:
+                                return NetworkStatus.Unknown;
+                        }
+                    }
+                    else
+                    {
+                        return NetworkStatus.Offline;
+                    }
+                }
+                return NetworkStatus.Offline;
+            }
+        }
+
+    }
+}
