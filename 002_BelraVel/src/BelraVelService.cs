@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Converters;
 using BelraVel;
 using BelraVel.Models;
-using BelraVel.Services;
+using static BelraVel.Services;
 using SQLite;
 
 namespace BelraVel

@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using SQLite;
 using BelraVel.Models;
 using BelraVel;
-using BelraVel.Services;
+using static BelraVel.Services;
 
 namespace BelraVel
 {

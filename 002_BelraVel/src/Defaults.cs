@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices.WindowsRuntime;
 #endif
 
-using BelraVel.Services;
+using static BelraVel.Services;
 
 namespace BelraVel
 {

@@ -2,7 +2,7 @@ using System;
 using Newtonsoft.Json.Linq;
 using SQLite;
 using BelraVel.Models;
-using BelraVel.Services;
+using static BelraVel.Services;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Net.Http;
@@ -10,6 +10,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO.Compression;
+using File = BelraVel.Models.File;
 
 namespace BelraVel
 {
@@ -30,9 +31,9 @@ namespace BelraVel
 		}
 
 		/// <summary>
-		/// Returns false whenever a sync is already running. After a sync it also returns false,
-		/// because result is never set to true. Every step checks the token so CancelSync stops at
-		/// the next step.
+		/// Returns false whenever a sync is already running, and true once the settings were
+		/// downloaded and processed. Every step checks the token so CancelSync stops at the next
+		/// step.
 		/// </summary>
 		public async Task<bool> SyncAsync(bool downloadContent = true)
 		{
@@ -47,7 +48,7 @@ namespace BelraVel
 			bool result = false;
 
 			var networkStatus = DeviceService.CurrentNetworkStatus;
-			if (networkStatus == NetworkStatus.NotReachable)
+			if (networkStatus == NetworkStatus.NoConnection)
 			{
 				await GuiService.ShowMessageAsync(AppStrings.FAILURE, AppStrings.NO_INTERNET, AppStrings.OK);
 			}
@@ -129,6 +130,7 @@ namespace BelraVel
 						{
 							GuiService.RefreshHtml("settings", true);
 						}
+						result = true;
 					}
 					catch (Exception)
 					{
@@ -160,7 +162,7 @@ namespace BelraVel
 		public async Task<bool> UploadTrackingQueue()
 		{
 			//check network and try data upload (exit tracking)
-			if (DeviceService.CurrentNetworkStatus == NetworkStatus.NotReachable)
+			if (DeviceService.CurrentNetworkStatus == NetworkStatus.NoConnection)
 			{
 				return false;
 			}

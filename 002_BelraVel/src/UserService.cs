@@ -10,7 +10,7 @@ using Newtonsoft.Json.Converters;
 using SQLite;
 using BelraVel.Models;
 using BelraVel;
-using BelraVel.Services;
+using static BelraVel.Services;
 
 namespace BelraVel
 {

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using BelraVel.Services;
+using static BelraVel.Services;
 
 namespace BelraVel
 {
