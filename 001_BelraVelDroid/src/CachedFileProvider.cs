@@ -8,7 +8,6 @@ using Android.Net;
 using Android.OS;
 using Android.Provider;
 using Android.Runtime;
-using Android.Support.V4.Content;
 using Uri = Android.Net.Uri;
 
 namespace BelraVel.Droid

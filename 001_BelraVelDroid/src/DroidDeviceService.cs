@@ -1,19 +1,15 @@
 using System;
 using Android;
 using Android.App;
-using Android.Bluetooth;
 using Android.Content;
 using Android.Content.PM;
 using Android.Content.Res;
 using Android.Graphics;
-using Android.Locations;
 using Android.Media;
 using Android.Net;
 using Android.OS;
 using Android.Provider;
-using Android.Telephony;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Views.InputMethods;
 using Android.Webkit;
 using Java.Util;
@@ -100,6 +96,7 @@ namespace BelraVel.Droid
             Activity.RunOnUiThread(() =>
             {
                 var isMethodManager = (Activity.GetSystemService(Context.InputMethodService) as InputMethodManager);
+                isMethodManager.HideSoftInputFromWindow(Activity.Window.DecorView.WindowToken, HideSoftInputFlags.None);
             });
         }
 
@@ -130,10 +127,18 @@ namespace BelraVel.Droid
 
         public void EnableScreenLock()
         {
+            Activity.RunOnUiThread(() =>
+            {
+                Activity.Window.ClearFlags(WindowManagerFlags.KeepScreenOn);
+            });
         }
 
         public void DisableScreenLock()
         {
+            Activity.RunOnUiThread(() =>
+            {
+                Activity.Window.AddFlags(WindowManagerFlags.KeepScreenOn);
+            });
         }
 
         public NetworkStatus CurrentNetworkStatus
@@ -154,15 +159,15 @@ namespace BelraVel.Droid
                             case ConnectivityType.Mobile:
                                 return NetworkStatus.Cellular;
                             default:
-                                return NetworkStatus.Unknown;
+                                return NetworkStatus.Online;
                         }
                     }
                     else
                     {
-                        return NetworkStatus.Offline;
+                        return NetworkStatus.NoConnection;
                     }
                 }
-                return NetworkStatus.Offline;
+                return NetworkStatus.NoConnection;
             }
         }
 

@@ -7,9 +7,6 @@ using Android.Content.Res;
 
 using Android.OS;
 using Android.Runtime;
-using Android.Support.V4.App;
-using Android.Support.V7.Widget;
-using Android.Text;
 using Android.Views;
 using Android.Widget;
 using Java.Lang;

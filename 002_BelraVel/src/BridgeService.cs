@@ -243,7 +243,7 @@ namespace BelraVel
 				}
 				case "scanbarcode":
 				{
-					var result = "";
+					var result = await GuiService.ScanBarcode();
 
 					SendResult(json, webViewId, result);
 
@@ -254,7 +254,7 @@ namespace BelraVel
 					var type = json.Value<string>("type");
 					var text = json.Value<string>("text");
 
-					var result = "";
+					var result = await GuiService.CreateBarcode(type, text);
 
 					SendResult(json, webViewId, new { svg = result });
 					break;
