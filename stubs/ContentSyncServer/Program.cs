@@ -2,7 +2,8 @@
 // speaks (login, logout, settings, downloadurls, systemfiles, tracking, blobs) from its data folder:
 // users.json, contents/<content id>/<module folder>/ (each module zipped when served), media/ and
 // system-html/. Start: dotnet run --project stubs/ContentSyncServer -- --urls http://127.0.0.1:5080
-// (--data DIR reads another data folder). Everything but the data folder is kept in memory.
+// (--data DIR reads another data folder). The signed-in tokens are kept in data/tokens.json, so a
+// restart keeps the sessions; everything else is kept in memory.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -54,7 +55,16 @@ var media = Directory.GetFiles(Path.Combine(dataDir, "media")).Order(StringCompa
 // System HTML: one zip of system-html/**; its version is its blob id.
 var systemHtml = AddBlob(ZipFolder(Path.Combine(dataDir, "system-html")));
 
-var tokens = new ConcurrentDictionary<string, string>();      // auth token -> user name
+var tokensFile = Path.Combine(dataDir, "tokens.json");
+var tokens = new ConcurrentDictionary<string, string>(File.Exists(tokensFile)   // auth token -> user name
+    ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(tokensFile))! : new Dictionary<string, string>());
+void SaveTokens()
+{
+    lock (tokensFile)
+    {
+        File.WriteAllText(tokensFile, JsonSerializer.Serialize(tokens));
+    }
+}
 var devices = new ConcurrentDictionary<string, JsonNode?>();  // user name -> last registered device
 var tracking = new ConcurrentQueue<(string User, long Date, string? Tag, string? Data)>();
 
@@ -107,6 +117,7 @@ app.MapPost(Base + "login", async (HttpRequest req) =>
     devices[u.Username] = device;
     var token = NewToken();
     tokens[token] = u.Username;
+    SaveTokens();
     Console.WriteLine($"[login] {u.Username} signed in, device {device?.ToJsonString() ?? "none"}");
     return Results.Json(new { userid = u.Id, authtoken = token, refreshtoken = NewToken() });
 });
@@ -119,6 +130,7 @@ app.MapPost(Base + "logout", (HttpRequest req) =>
         return Results.Unauthorized();
     }
     tokens.TryRemove(req.Headers.Authorization.ToString()[7..].Trim(), out _);
+    SaveTokens();
     Console.WriteLine($"[logout] {u.Username} signed out");
     return Results.Json(new { });
 });
