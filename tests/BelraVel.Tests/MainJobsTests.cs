@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using BelraVel.Models;
 using File = System.IO.File;
@@ -144,6 +145,8 @@ namespace BelraVel.Tests
 			Assert.EndsWith("products/products-home/index.html", FrontPage());
 			Assert.Equal(1, Services.GuiService.ViewStackCount);
 			Post("setstartcontentid", "{\"id\":\"pricing\"}");
+			// MainActivity leaves at once on a back within 2 seconds of its start.
+			Thread.Sleep(2100);
 			var mark = Run("back");
 			Device.WaitFor("[toast] Press back again to leave", mark);
 			Run("back");
