@@ -95,6 +95,7 @@ namespace BelraVel.Tests
 		public void Dispose()
 		{
 			StopServer();
+			Directory.Delete(DataDir, true);
 		}
 
 		static int FreePort()
