@@ -126,14 +126,21 @@ namespace BelraVel
 		}
 
 		/// <summary>
-		/// Posts json, or gets path without it; returns null when the server cannot be reached.
+		/// Posts json, or gets path without it; returns null when the server cannot be reached. The
+		/// client copies its default headers when a call starts, so setting them and starting the
+		/// call is done under a lock.
 		/// </summary>
 		private async Task<HttpResponseMessage> SendAsync(string path, JToken json = null, bool auth = true)
 		{
 			try
 			{
-				client.DefaultRequestHeaders.Authorization = auth ? new AuthenticationHeaderValue("Bearer", UserService.DefaultService.CurrentUserAuthToken) : null;
-				return json == null ? await client.GetAsync(path) : await client.PostJsonAsync(path, json);
+				Task<HttpResponseMessage> response;
+				lock (client)
+				{
+					client.DefaultRequestHeaders.Authorization = auth ? new AuthenticationHeaderValue("Bearer", UserService.DefaultService.CurrentUserAuthToken) : null;
+					response = json == null ? client.GetAsync(path) : client.PostJsonAsync(path, json);
+				}
+				return await response;
 			}
 			catch (Exception)
 			{
