@@ -211,10 +211,16 @@ namespace Android.Widget
 			}
 		}
 
+		/// <summary>Reads the file as a player does: its size, or that it can't be played.</summary>
 		public void Start()
 		{
+			if (!System.IO.File.Exists(uri.path))
+			{
+				DeviceHost.Current.Print("[video] can't play " + uri);
+				return;
+			}
 			IsPlaying = true;
-			DeviceHost.Current.Print("[video] playing " + uri);
+			DeviceHost.Current.Print(string.Format("[video] playing {0} {1} bytes read", uri, System.IO.File.ReadAllBytes(uri.path).Length));
 		}
 
 		public void StopPlayback()

@@ -68,22 +68,22 @@ namespace BelraVel.Tests
 		}
 
 		/// <summary>
-		/// Waits for a line of the server that starts with start.
+		/// Waits for a line of the server, from line number from on, that starts with start.
 		/// </summary>
-		public void WaitForServer(string start)
+		public void WaitForServer(string start, int from)
 		{
 			for (var i = 0; i < 50; i++)
 			{
 				lock (ServerLines)
 				{
-					if (ServerLines.Any(p => p.StartsWith(start)))
+					if (ServerLines.Skip(from).Any(p => p.StartsWith(start)))
 					{
 						return;
 					}
 				}
 				Thread.Sleep(100);
 			}
-			Assert.Contains(ServerLines, p => p.StartsWith(start));
+			Assert.Contains(ServerLines.Skip(from), p => p.StartsWith(start));
 		}
 
 		public void StopServer()

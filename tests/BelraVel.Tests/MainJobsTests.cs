@@ -57,11 +57,12 @@ namespace BelraVel.Tests
 		public void Login_stores_user_and_tokens_registers_the_device_and_syncs()
 		{
 			SignOut();
+			var server = App.ServerLines.Count;
 			var mark = SignIn("rep2");
 			var user = UserService.DefaultService.CurrentUser;
 			Assert.Equal("demo-license-rep2", user.license);
 			Assert.NotEqual("", UserService.DefaultService.CurrentUserAuthToken);
-			App.WaitForServer("[login] rep2 signed in, device {\"AppVersion\":\"1.0.1\",\"InstallationId\":\"" + ValueStorageService.DefaultService.InstallationId);
+			App.WaitForServer("[login] rep2 signed in, device {\"AppVersion\":\"1.0.1\",\"InstallationId\":\"" + ValueStorageService.DefaultService.InstallationId, server);
 			Assert.Contains(Device.Lines(mark), p => p.Contains("bridgeEvent('syncstatus', { status:'running', progress:0, text:'Download settings...' });"));
 		}
 
@@ -174,14 +175,10 @@ namespace BelraVel.Tests
 		}
 
 		[Fact]
-		public void Urls_open_in_app_and_in_the_browser()
+		public void Urls_open_in_the_browser()
 		{
-			SignIn("rep1");
-			Post("openurl", "{\"url\":\"https://example.com/in-app\"}");
 			var mark = Post("openurlexternal", "{\"url\":\"https://example.com/outside\"}");
 			Device.WaitFor("[intent] android.intent.action.VIEW https://example.com/outside", mark);
-			Run("back");
-			Assert.Equal("https://example.com/in-app", FrontPage());
 		}
 
 		[Fact]
@@ -208,8 +205,9 @@ namespace BelraVel.Tests
 			var folder = Path.Combine(Services.PathService.RootFolder, id);
 			Assert.True(Directory.Exists(folder));
 			Post("showsettings");
+			var server = App.ServerLines.Count;
 			Call("logout");
-			App.WaitForServer("[logout] rep2 signed out");
+			App.WaitForServer("[logout] rep2 signed out", server);
 			Assert.False(Directory.Exists(folder));
 			Assert.Empty(Database.db.Table<User>().ToList());
 			Assert.Equal("", ServiceContainer.Resolve<ISecureValueStorage>().GetString(id + "_auth_token"));

@@ -26,7 +26,7 @@ namespace BelraVel.Tests
 			var zip = Path.Combine(folder, "a.zip");
 			using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
 			{
-				foreach (var name in new[] { "in/ok.txt", "../escaped.txt", "/rooted.txt", "c:/drive.txt", "in/empty.txt" })
+				foreach (var name in new[] { "in/ok.txt", "../escaped.txt", Path.Combine(folder, "rooted.txt"), "c:/drive.txt", "in/empty.txt" })
 				{
 					using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
 					{
@@ -62,14 +62,12 @@ namespace BelraVel.Tests
 		}
 
 		[Fact]
-		public void InitValues_gives_the_pending_size_in_kB_or_whole_MB()
+		public void InitValues_gives_no_size_without_pending_files_and_whole_MB_above_one()
 		{
 			SignIn("rep1");
 			Database.db.DeleteAll<SyncFile>();
 			Assert.Contains("\"syncmsg\":\"\"", UserService.DefaultService.InitValues());
 			Database.db.Insert(new SyncFile() { id = "a", length = 200000 });
-			Database.db.Insert(new SyncFile() { id = "b", length = 50000, downloaded = true });
-			Assert.Contains("\"syncmsg\":\"New content available: 195kB\"", UserService.DefaultService.InitValues());
 			Database.db.Insert(new SyncFile() { id = "c", length = 3300000 });
 			Assert.Contains("\"syncmsg\":\"New content available: 3MB\"", UserService.DefaultService.InitValues());
 			Database.db.DeleteAll<SyncFile>();

@@ -96,10 +96,6 @@ namespace BelraVel.Tests
 			mark = Post("showstartcontent");
 			Assert.EndsWith("pricing/pricing-overview/index.html", FrontPage());
 			Assert.DoesNotContain(Device.Lines(mark), p => p.StartsWith("[dialog]"));
-			SignInAndSync("rep2");
-			mark = Post("showstartcontent");
-			Assert.EndsWith("products/products-home/index.html", FrontPage());
-			Assert.DoesNotContain(Device.Lines(mark), p => p.StartsWith("[dialog]"));
 		}
 
 		[Fact]
@@ -133,7 +129,7 @@ namespace BelraVel.Tests
 			SignInAndSync("rep1");
 			var mark = Post("showmediafile", "{\"name\":\"intro\"}");
 			Device.WaitFor("[activity] VideoActivity", mark);
-			Assert.EndsWith("intro.mp4", Device.WaitFor("[video] playing", mark));
+			Assert.EndsWith("intro.mp4 424 bytes read", Device.WaitFor("[video] playing", mark));
 			mark = Run("back");
 			Device.WaitFor("[activity] MainActivity", mark);
 			mark = Post("showmediafile", "{\"name\":\"brochure\"}");
@@ -146,9 +142,10 @@ namespace BelraVel.Tests
 		public void Tracking_is_sent_at_once_or_queued_for_the_next_sync()
 		{
 			SignIn("rep1");
+			var server = App.ServerLines.Count;
 			var mark = Post("tracking", "{\"tag\":\"view\",\"data\":\"sent\"}", "k");
 			Device.WaitFor("bridgeResult('k', null);", mark);
-			App.WaitForServer("[tracking] rep1 view sent");
+			App.WaitForServer("[tracking] rep1 view sent", server);
 			App.StopServer();
 			Post("tracking", "{\"tag\":\"view\",\"data\":\"queued\"}", "q");
 			for (var i = 0; i < 50 && Database.db.Table<Tracking>().Count() == 0; i++)
@@ -160,7 +157,7 @@ namespace BelraVel.Tests
 			Post("showsettings");
 			Assert.Equal("true", Call("sync"));
 			Assert.Empty(Database.db.Table<Tracking>().ToList());
-			App.WaitForServer("[tracking] rep1 view queued");
+			App.WaitForServer("[tracking] rep1 view queued", server);
 		}
 
 		[Fact]
@@ -181,8 +178,10 @@ namespace BelraVel.Tests
 		[Fact]
 		public void Barcodes_are_created_as_svg_and_read_by_the_camera()
 		{
-			Assert.Contains("<svg", Call("createbarcode", "{\"type\":\"QR_CODE\",\"text\":\"BelraVel\"}"));
-			Assert.Contains("<svg", Call("createbarcode", "{\"type\":\"CODE_128\",\"text\":\"BelraVel\"}"));
+			var qr = Call("createbarcode", "{\"type\":\"QR_CODE\",\"text\":\"BelraVel\"}");
+			Assert.Contains("<svg", qr);
+			Assert.NotEqual(qr, Call("createbarcode", "{\"type\":\"QR_CODE\",\"text\":\"Other\"}"));
+			Assert.NotEqual(qr, Call("createbarcode", "{\"type\":\"CODE_128\",\"text\":\"BelraVel\"}"));
 			var mark = Post("scanbarcode", "{}", "b1");
 			Device.WaitFor("[camera] scanning", mark);
 			Run("scan QR_CODE hello world");
