@@ -269,6 +269,7 @@ namespace BelraVel.Droid
 		/// </summary>
 		public async Task<object> ScanBarcode()
 		{
+			MobileBarcodeScanner.Initialize(Activity.Application);
 			var result = await new MobileBarcodeScanner().Scan();
 			return result == null ? null : new { text = result.Text, format = result.BarcodeFormat.ToString() };
 		}

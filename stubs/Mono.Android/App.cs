@@ -100,6 +100,11 @@ namespace Android.App
 
 		public virtual Intent Intent { get; set; }
 
+		public Application Application
+		{
+			get { return (Application)Application.Context; }
+		}
+
 		public Window Window
 		{
 			get { return window ?? (window = new Window(this)); }

@@ -9,6 +9,10 @@ namespace ZXing.Mobile
 {
 	public class MobileBarcodeScanner
 	{
+		public static void Initialize(Android.App.Application app)
+		{
+		}
+
 		public async Task<Result> Scan()
 		{
 			var device = DeviceHost.Current;
