@@ -65,8 +65,6 @@ void SaveTokens()
         File.WriteAllText(tokensFile, JsonSerializer.Serialize(tokens));
     }
 }
-var devices = new ConcurrentDictionary<string, JsonNode?>();  // user name -> last registered device
-var tracking = new ConcurrentQueue<(string User, long Date, string? Tag, string? Data)>();
 
 Console.WriteLine($"[server] data {dataDir}: {users.Count} users, {contents.Count} contents, {media.Count} media, system html {systemHtml}");
 
@@ -113,8 +111,7 @@ app.MapPost(Base + "login", async (HttpRequest req) =>
         Console.WriteLine($"[login] refused for '{name}'");
         return Results.Unauthorized();
     }
-    var device = body?["device"]?.DeepClone();
-    devices[u.Username] = device;
+    var device = body?["device"];
     var token = NewToken();
     tokens[token] = u.Username;
     SaveTokens();
@@ -188,10 +185,8 @@ app.MapPost(Base + "tracking", async (HttpRequest req) =>
         return Results.Unauthorized();
     }
     var body = await ReadBody(req);
-    var date = body?["date"] is JsonValue d && d.TryGetValue<long>(out var ms) ? ms : 0;
     var tag = body?["tag"]?.ToString();
     var data = body?["data"]?.ToString();
-    tracking.Enqueue((u.Username, date, tag, data));
     Console.WriteLine($"[tracking] {u.Username} {tag} {data}");
     return Results.Json(new { });
 });

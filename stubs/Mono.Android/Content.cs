@@ -228,7 +228,6 @@ namespace Android.Content
 		internal readonly string action;
 		internal string type;
 		internal Android.Net.Uri data;
-		internal ActivityFlags flags;
 		internal readonly Dictionary<string, object> extras = new Dictionary<string, object>();
 
 		public Intent(Context packageContext, Type type)
@@ -279,7 +278,6 @@ namespace Android.Content
 
 		public Intent AddFlags(ActivityFlags flags)
 		{
-			this.flags |= flags;
 			return this;
 		}
 	}
