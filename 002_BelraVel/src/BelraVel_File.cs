@@ -1,11 +1,11 @@
 namespace BelraVel
 {
-	/// <summary>
-	/// File types of the synced files; the numbers are the ones the settings carry.
-	/// </summary>
-	public enum BelraVel_File
-	{
-		Media = 2,
-		Temporary = 4
-	}
+    /// <summary>
+    /// File types of the synced files; the numbers are the ones the settings carry.
+    /// </summary>
+    public enum BelraVel_File
+    {
+        Media = 2,
+        Temporary = 4
+    }
 }
