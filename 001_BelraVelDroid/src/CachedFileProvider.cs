@@ -12,7 +12,7 @@ using Uri = Android.Net.Uri;
 
 namespace BelraVel.Droid
 {
-	[ContentProvider(new[] { AUTHORITY}, Exported = true, GrantUriPermissions = true)]
+	[ContentProvider(new[] { AUTHORITY}, Exported = false, GrantUriPermissions = true)]
 	public class CachedFileProvider : ContentProvider
 	{
 		private const int FILES = 1;

@@ -29,7 +29,7 @@ namespace BelraVel.Droid
 			this.webViewId = (ServiceContainer.Resolve<IGuiService>() as DroidGuiService).RegisterWebView(this.webView);
 			this.scriptHandler = new BelraVelJavaScriptInterface(base.Context, this);
 			this.webView.AddJavascriptInterface((Java.Lang.Object)this.scriptHandler, "repappbridge");
-			this.webView.Settings.AllowUniversalAccessFromFileURLs = true;
+			this.webView.Settings.AllowUniversalAccessFromFileURLs = false;
 
 			this.webView.Settings.MediaPlaybackRequiresUserGesture = false;
 			this.progressBar = FindViewById<ProgressBar>(Resource.Id.progressBar);

@@ -1155,60 +1155,67 @@ namespace BelraVel
 			
 		private async Task<bool> DownloadFileAsync(string url, string file, Action<long, long> downloadedBytes, CancellationToken token)
 		{
-			// Reads headers first so the body streams straight to disk; cancellation through the
-			// token throws instead of returning false.
-			var response = await new HttpClient().GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
-
-			if (!response.IsSuccessStatusCode)
+			// Reads headers first so the body streams straight to disk; a failed request or transfer
+			// returns false, while cancellation through the token throws.
+			try
 			{
-				// response error
-				return false;
-			}
+				var response = await new HttpClient().GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
 
-			// Without a Content-Length header the total is -1, so callers dividing by it get a
-			// negative progress value.
-			var total = response.Content.Headers.ContentLength.HasValue ? response.Content.Headers.ContentLength.Value : -1L;
-			var canReportDownloadedBytes = downloadedBytes != null;
-
-			using (Stream stream = await response.Content.ReadAsStreamAsync())
-			{
-				var totalRead = 0L;
-				var buffer = new byte[4096];
-				var isMoreToRead = true;
-
-				using (var output = PathService.GetFileStream(file, FileMode.Create, FileAccess.ReadWrite))
+				if (!response.IsSuccessStatusCode)
 				{
-					do
-					{
-						token.ThrowIfCancellationRequested();
-						var read = await stream.ReadAsync(buffer, 0, buffer.Length, token);
-
-						if (read == 0)
-						{
-							isMoreToRead = false;
-						}
-						else
-						{
-							var data = new byte[read];
-							buffer.ToList().CopyTo(0, data, 0, read);
-
-							await output.WriteAsync(data, 0, read);
-
-							totalRead += read;
-
-							if (canReportDownloadedBytes)
-							{
-								downloadedBytes(totalRead, total);
-							}
-						}
-
-					} while (isMoreToRead);
+					// response error
+					return false;
 				}
 
-				PathService.DisableBackupForFile(file);
-			}
+				// Without a Content-Length header the total is -1, so callers dividing by it get a
+				// negative progress value.
+				var total = response.Content.Headers.ContentLength.HasValue ? response.Content.Headers.ContentLength.Value : -1L;
+				var canReportDownloadedBytes = downloadedBytes != null;
 
-			return true;
+				using (Stream stream = await response.Content.ReadAsStreamAsync())
+				{
+					var totalRead = 0L;
+					var buffer = new byte[4096];
+					var isMoreToRead = true;
+
+					using (var output = PathService.GetFileStream(file, FileMode.Create, FileAccess.ReadWrite))
+					{
+						do
+						{
+							token.ThrowIfCancellationRequested();
+							var read = await stream.ReadAsync(buffer, 0, buffer.Length, token);
+
+							if (read == 0)
+							{
+								isMoreToRead = false;
+							}
+							else
+							{
+								var data = new byte[read];
+								buffer.ToList().CopyTo(0, data, 0, read);
+
+								await output.WriteAsync(data, 0, read);
+
+								totalRead += read;
+
+								if (canReportDownloadedBytes)
+								{
+									downloadedBytes(totalRead, total);
+								}
+							}
+
+						} while (isMoreToRead);
+					}
+
+					PathService.DisableBackupForFile(file);
+				}
+
+				return true;
+			}
+			catch (Exception) when (!token.IsCancellationRequested)
+			{
+				return false;
+			}
 		}
 
 		public async Task<bool> DownloadSystemFilesAsync(Action<double> progress)

@@ -1,5 +1,9 @@
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using BelraVel.Models;
@@ -41,6 +45,29 @@ namespace BelraVel.Tests
 			Run("tap 0");
 			Assert.True(await finished.Task);
 			Assert.NotEqual("", ValueStorageService.DefaultService.SystemHtml);
+			// The server answers the download URL, then the network is gone before the download.
+			ValueStorageService.DefaultService.SystemHtml = "";
+			var answer = await new HttpClient().GetStringAsync(string.Format("http://127.0.0.1:{0}/api/app/v2/systemfiles/{1}", App.Port, Defaults.SystemFilesGuid));
+			App.StopServer();
+			var listener = new TcpListener(IPAddress.Loopback, App.Port);
+			listener.Start();
+			finished = new TaskCompletionSource<bool>();
+			mark = Device.LineCount;
+			BelraVelService.DefaultService.CheckAndUpdateSystemFilesAsync(null, ok => finished.SetResult(ok));
+			using (var client = await listener.AcceptTcpClientAsync())
+			{
+				var stream = client.GetStream();
+				var request = new StreamReader(stream);
+				while (!string.IsNullOrEmpty(await request.ReadLineAsync()))
+				{
+				}
+				await stream.WriteAsync(Encoding.UTF8.GetBytes(string.Format("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n{1}", Encoding.UTF8.GetByteCount(answer), answer)));
+			}
+			listener.Stop();
+			Device.WaitFor("[dialog] buttons: 0 Please try again", mark);
+			App.StartServer();
+			Run("tap 0");
+			Assert.True(await finished.Task);
 		}
 
 		[Fact]
