@@ -69,6 +69,8 @@ namespace BelraVel
 							var result = UserService.DefaultService.InitValues ();
 							SendResult (json, webViewId, result);
 						}
+						else
+							SendResult(json, webViewId);
 					} 
 					else 
 						SendResult(json, webViewId);
@@ -265,7 +267,7 @@ namespace BelraVel
 					var subject = json.Value<string>("subject");
 					var body = json.Value<string>("body");
 					var isHtml = json.Value<bool>("isHtml");
-					var attachments = json.Value<string>("attachments");
+					var attachments = json.Value<string>("attachments") ?? "[]";
 
 					if (!attachments.StartsWith("["))
 						attachments = "[\"" + attachments + "\"]";

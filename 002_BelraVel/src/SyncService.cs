@@ -574,10 +574,9 @@ namespace BelraVel
 			string userId = UserService.DefaultService.CurrentUser.id;
 			var _files = Database.db.Table<File>().Where(p => p.userid == userId).ToList();
 			var _syncFiles = Database.db.Table<SyncFile>().Where(p => p.userid == userId).ToList();
-			// Download rows are loaded for every user. Any row not claimed through
-			// AddOrKeepFileDownload or the branch at line 605 stays in this list and is deleted at
-			// the end, even if it belongs to another user.
-			var _fileDownloads = Database.db.Table<FileDownload>().ToList();
+			// Any download row of this user not claimed through AddOrKeepFileDownload or the
+			// "download already queued" branch stays in this list and is deleted at the end.
+			var _fileDownloads = Database.db.Table<FileDownload>().Where(p => p.userid == userId).ToList();
 			var cacheableFileIds = _fileDownloads.Where(p => p.type == 1).Select(p => p.fileid).ToList();
 
 			foreach (SyncFile _syncFile in _syncFiles)
@@ -872,6 +871,11 @@ namespace BelraVel
 									string newFile = PathService.Combine(folder, file.name + file.ext);
 									if (_syncFile.cacheable) 
 									{
+										// A new download is kept under the cache name, from which it is copied.
+										if (PathService.FileExists(downloadedFile))
+										{
+											PathService.MoveFile(downloadedFile, downloadedFile + "_cache");
+										}
 										downloadedFile += "_cache";
 										PathService.CopyFile(downloadedFile, newFile);
 										PathService.DisableBackupForFile(newFile);
@@ -922,6 +926,11 @@ namespace BelraVel
 										string newFile = PathService.Combine(folder, _syncFile.name + _syncFile.ext);
 										if (_syncFile.cacheable) 
 										{
+											// A new download is kept under the cache name, from which it is copied.
+											if (PathService.FileExists(downloadedFile))
+											{
+												PathService.MoveFile(downloadedFile, downloadedFile + "_cache");
+											}
 											downloadedFile += "_cache";
 											PathService.CopyFile(downloadedFile, newFile);
 											PathService.DisableBackupForFile(newFile);
@@ -1099,9 +1108,13 @@ namespace BelraVel
 			//delete unused remaining files
 			Database.db.BeginTransaction();
 			// Any media File not matched by a downloaded SyncFile this run is removed from disk
-			// and from the database.
+			// and from the database, unless its new version is still waiting for its download.
 			foreach (File _file in _files)
 			{
+				if (Database.db.Table<SyncFile>().Count(p => p.userid == _file.userid && p.id == _file.id) > 0)
+				{
+					continue;
+				}
 				string removeFile = PathService.Combine(mediaFolder, _file.name + _file.ext);
 				PathService.DeleteFile(removeFile);
 
@@ -1342,8 +1355,9 @@ namespace BelraVel
 								PathService.DeleteFile(zipEntryFile);
 
 								using (var outputStream = PathService.GetFileStream(zipEntryFile, FileMode.CreateNew, FileAccess.ReadWrite))
+								using (var entryStream = entry.Open())
 								{
-									await entry.Open().CopyToAsync(outputStream);
+									await entryStream.CopyToAsync(outputStream);
 								}
 								PathService.DisableBackupForFile(zipEntryFile);
 							}
@@ -1355,7 +1369,7 @@ namespace BelraVel
 			{
 				if (deleteCorruptFiles)
 				{
-					PathService.DeleteFolder(destFolder, false);
+					PathService.DeleteFolder(destFolder, true);
 				}
 				return false;
 			}

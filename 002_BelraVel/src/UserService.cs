@@ -145,9 +145,10 @@ namespace BelraVel
             if (res != null)
             {
                 secureValueStorage.SetString("currentuser", res.UserId);
-                // Drops the cached user so the getter reloads it for the new id instead of
-                // returning a previous user.
+                // Drops the cached user and token so the getters reload them for the new id
+                // instead of returning a previous user's.
                 _user = null;
+                _token = "";
                 var user = CurrentUser;
                 if (user == null)
                 {

@@ -81,7 +81,7 @@ namespace BelraVel.Tests
 		}
 
 		[Fact]
-		public void Login_stores_user_and_tokens_registers_the_device_and_syncs()
+		public async Task Login_stores_user_and_tokens_registers_the_device_and_syncs()
 		{
 			SignOut();
 			var server = App.ServerLines.Count;
@@ -91,6 +91,11 @@ namespace BelraVel.Tests
 			Assert.NotEqual("", UserService.DefaultService.CurrentUserAuthToken);
 			App.WaitForServer("[login] rep2 signed in, device {\"AppVersion\":\"1.0.1\",\"InstallationId\":\"" + ValueStorageService.DefaultService.InstallationId, server);
 			Assert.Contains(Device.Lines(mark), p => p.Contains("bridgeEvent('syncstatus', { status:'running', progress:0, text:'Download settings...' });"));
+			var token = UserService.DefaultService.CurrentUserAuthToken;
+			mark = Device.LineCount;
+			Assert.True(await UserService.DefaultService.LoginAsync("belravel-demo", "rep2", "rep2pass"));
+			Device.WaitFor("status:'finished'", mark);
+			Assert.NotEqual(token, UserService.DefaultService.CurrentUserAuthToken);
 		}
 
 		[Fact]

@@ -40,6 +40,18 @@ namespace BelraVel.Tests
 			File.WriteAllText(zip, "no zip");
 			Assert.False(await SyncService.DefaultService.UnzipAsync(null, zip, Path.Combine(folder, "broken"), true, true));
 			Assert.True(File.Exists(zip));
+			using (var archive = ZipFile.Open(Path.Combine(folder, "b.zip"), ZipArchiveMode.Create))
+			{
+				foreach (var name in new[] { "in/ok.txt", "in/ok.txt/sub.txt" })
+				{
+					using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
+					{
+						writer.Write("x");
+					}
+				}
+			}
+			Assert.False(await SyncService.DefaultService.UnzipAsync(null, Path.Combine(folder, "b.zip"), Path.Combine(folder, "partial"), true, true));
+			Assert.False(Directory.Exists(Path.Combine(folder, "partial")));
 			Directory.Delete(folder, true);
 		}
 

@@ -40,6 +40,16 @@ namespace BelraVel.Tests
 			Assert.Equal("true", Call("sync"));
 			Assert.Contains(Device.Lines(mark), p => p.Contains("text:'0% (0/0kB)'"));
 			Assert.Contains(Device.Lines(mark), p => p.Contains("bridgeEvent('syncstatus', { status:'finished', progress:0, text:'' });"));
+			// A new version of the brochure that is not downloaded yet leaves the old one in place.
+			var brochure = Database.db.Table<Models.File>().Single(p => p.name == "brochure");
+			brochure.blobfileid = new string('c', 32);
+			Database.db.Update(brochure);
+			Post("setdownloadmode", "{\"mode\":\"off\"}");
+			Assert.Equal("true", Call("sync"));
+			Assert.True(File.Exists(Path.Combine(UserService.DefaultService.CurrentUserMediaFolder, "brochure.pdf")));
+			Post("setdownloadmode", "{\"mode\":\"wifi\"}");
+			Assert.Equal("true", Call("sync"));
+			Assert.NotEqual(brochure.blobfileid, Database.db.Table<Models.File>().Single(p => p.name == "brochure").blobfileid);
 		}
 
 		[Fact]
@@ -173,6 +183,10 @@ namespace BelraVel.Tests
 			Run("result cancel");
 			Device.WaitFor("bridgeResult('s2', false);", mark);
 			Assert.Equal("false", Call("sendmail", "{\"to\":\"a@example.com\",\"subject\":\"Hi\",\"attachments\":\"[broken\"}"));
+			mark = Post("sendmail", "{\"to\":\"a@example.com\",\"subject\":\"None\"}", "s3");
+			Device.WaitFor("[mail] to=a@example.com subject=None attachments: none", mark);
+			Run("result ok");
+			Device.WaitFor("bridgeResult('s3', true);", mark);
 		}
 
 		[Fact]
