@@ -40,10 +40,10 @@ namespace BelraVel.Droid
 
 
 
-			vv = FindViewById<VideoView>(Resource.Id.videoView1);
-			vv.SetMediaController(new MediaController(this));
-			vv.SetOnPreparedListener(this);
-			vv.Holder.AddCallback(this);
+			videoView = FindViewById<VideoView>(Resource.Id.videoView1);
+			videoView.SetMediaController(new MediaController(this));
+			videoView.SetOnPreparedListener(this);
+			videoView.Holder.AddCallback(this);
 
 		}
 
@@ -56,9 +56,9 @@ namespace BelraVel.Droid
 
 		protected override void OnStop()
 		{
-			if (vv != null && vv.IsPlaying)
+			if (videoView != null && videoView.IsPlaying)
 			{
-				vv.StopPlayback();
+				videoView.StopPlayback();
 			}
 			base.OnStop();
 		}
@@ -66,9 +66,9 @@ namespace BelraVel.Droid
 		protected override void OnPause()
 		{
 
-			if (vv != null && vv.IsPlaying)
+			if (videoView != null && videoView.IsPlaying)
 			{
-				vv.StopPlayback();
+				videoView.StopPlayback();
 			}
 			base.OnPause();
 		}
@@ -76,9 +76,9 @@ namespace BelraVel.Droid
 		public override void OnBackPressed()
 		{
 
-			if (vv != null && vv.IsPlaying)
+			if (videoView != null && videoView.IsPlaying)
 			{
-				vv.StopPlayback();
+				videoView.StopPlayback();
 			}
 			base.OnBackPressed();
 		}
@@ -93,8 +93,8 @@ namespace BelraVel.Droid
 		public void SurfaceCreated(ISurfaceHolder holder)
 		{
 			var uri = Android.Net.Uri.Parse(this.videoFile);
-			vv.SetVideoURI(uri);
-			vv.Start();
+			videoView.SetVideoURI(uri);
+			videoView.Start();
 		}
 
 		private void ResizeVideo ()
@@ -103,7 +103,7 @@ namespace BelraVel.Droid
 			int screenHeight = WindowManager.DefaultDisplay.Height;
 			float screenProportion = (float)screenWidth / (float)screenHeight;
 
-			ViewGroup.LayoutParams lp = vv.LayoutParameters;
+			ViewGroup.LayoutParams lp = videoView.LayoutParameters;
 
 			if (this.videoProportion > screenProportion)
 			{
@@ -116,8 +116,8 @@ namespace BelraVel.Droid
 				lp.Height = screenHeight;
 			}
 
-			vv.LayoutParameters = lp;
-			vv.Holder.SetFixedSize(lp.Width, lp.Height);
+			videoView.LayoutParameters = lp;
+			videoView.Holder.SetFixedSize(lp.Width, lp.Height);
 		}
 
 		private float videoProportion = 1f;
@@ -135,7 +135,7 @@ namespace BelraVel.Droid
 
 		string videoFile;
 
-		VideoView vv;
+		VideoView videoView;
 
 	}
 

@@ -724,19 +724,19 @@ namespace BelraVel
 		{
 			//refresh status
 			int div = 1024;
-			string strText = "kB";
+			string unit = "kB";
 			// Above 10 MiB the display switches to MB. For example, 5 MiB of 20 MiB shows "25%
 			// (5/20MB)". Integer division floors both values.
 			if (totalBytes > 10 * 1024 * 1024)
 			{				
 				div = 1024 * 1024;
-				strText = "MB";
+				unit = "MB";
 			}
 				
 			// For 3 of 8 bytes this gives (int)37.5 = 37. A total of 0 shows 0% so there is no
 			// division by zero.
 			int percentage = totalBytes > 0 ? (int)((double)((double)downloadedBytes / (double)totalBytes) * 100) : 0;
-			RefreshSyncStatus("running", percentage, $"{percentage}% ({(int)(downloadedBytes / div)}/{(int)(totalBytes / div) + strText})");
+			RefreshSyncStatus("running", percentage, $"{percentage}% ({(int)(downloadedBytes / div)}/{(int)(totalBytes / div) + unit})");
 		}
 
 		private void ProcessContentsWithFiles()
@@ -746,7 +746,7 @@ namespace BelraVel
 			var _syncContents = Database.db.Table<SyncContent>().Where(p => p.userid == UserService.DefaultService.CurrentUser.id).ToList();
 			var _files = Database.db.Table<File>().Where(p => p.userid == UserService.DefaultService.CurrentUser.id && p.type != (int)BelraVel_File.Media).ToList();
 
-			string folderDownlads = UserService.DefaultService.CurrentUserDownloadFolder;
+			string folderDownloads = UserService.DefaultService.CurrentUserDownloadFolder;
 
 			string folderContents = UserService.DefaultService.CurrentUserContentFolder;
 			if (!PathService.FolderExists(folderContents))
@@ -850,7 +850,7 @@ namespace BelraVel
 								if (_syncFile.unzipped)
 								{
 									//zipfile
-									string unzippedFile = PathService.Combine(folderDownlads, file.blobfileid + "_unzip");
+									string unzippedFile = PathService.Combine(folderDownloads, file.blobfileid + "_unzip");
 									// Cacheable blobs are copied so the cached original stays for
 									// reuse. Other blobs are moved, which empties the download
 									// folder.
@@ -867,7 +867,7 @@ namespace BelraVel
 								else
 								{
 									//singlefile
-									string downloadedFile = PathService.Combine(folderDownlads, file.blobfileid);
+									string downloadedFile = PathService.Combine(folderDownloads, file.blobfileid);
 									string newFile = PathService.Combine(folder, file.name + file.ext);
 									if (_syncFile.cacheable) 
 									{
@@ -908,7 +908,7 @@ namespace BelraVel
 									if (_syncFile.unzipped)
 									{
 										//zipfile
-										string unzippedFile = PathService.Combine(folderDownlads, _syncFile.blobfileid + "_unzip");
+										string unzippedFile = PathService.Combine(folderDownloads, _syncFile.blobfileid + "_unzip");
 										if (_syncFile.cacheable) 
 										{
 											unzippedFile += "_cache";
@@ -922,7 +922,7 @@ namespace BelraVel
 									else
 									{
 										//singlefile
-										string downloadedFile = PathService.Combine(folderDownlads, _syncFile.blobfileid);
+										string downloadedFile = PathService.Combine(folderDownloads, _syncFile.blobfileid);
 										string newFile = PathService.Combine(folder, _syncFile.name + _syncFile.ext);
 										if (_syncFile.cacheable) 
 										{
@@ -1166,7 +1166,7 @@ namespace BelraVel
 			GuiService.SendEventJson("syncstatus", $"{{ status:'{state}', progress:{progress}, text:'{text}' }}");
 		}
 			
-		private async Task<bool> DownloadFileAsync(string url, string file, Action<long, long> downloadedBytes, CancellationToken token)
+		private async Task<bool> DownloadFileAsync(string url, string file, Action<long, long> progress, CancellationToken token)
 		{
 			// Reads headers first so the body streams straight to disk; a failed request or transfer
 			// returns false, while cancellation through the token throws.
@@ -1183,7 +1183,7 @@ namespace BelraVel
 				// Without a Content-Length header the total is -1, so callers dividing by it get a
 				// negative progress value.
 				var total = response.Content.Headers.ContentLength.HasValue ? response.Content.Headers.ContentLength.Value : -1L;
-				var canReportDownloadedBytes = downloadedBytes != null;
+				var canReportProgress = progress != null;
 
 				using (Stream stream = await response.Content.ReadAsStreamAsync())
 				{
@@ -1211,9 +1211,9 @@ namespace BelraVel
 
 								totalRead += read;
 
-								if (canReportDownloadedBytes)
+								if (canReportProgress)
 								{
-									downloadedBytes(totalRead, total);
+									progress(totalRead, total);
 								}
 							}
 
