@@ -23,8 +23,7 @@ namespace BelraVel.Droid {
         }
 
         public string GetString(string key) {
-            var v = pref.GetString(key, (string)defaults[key]);
-            return v;
+            return pref.GetString(key, (string)defaults[key]);
         }
 
         public void SetString(string key, string value) {
@@ -34,8 +33,7 @@ namespace BelraVel.Droid {
         }
 
         public int GetInt(string key) {
-            var v = pref.GetInt(key, (int)defaults[key]);
-            return v;
+            return pref.GetInt(key, (int)defaults[key]);
         }
 
         public void SetInt(string key, int value) {
@@ -45,8 +43,7 @@ namespace BelraVel.Droid {
         }
 
         public bool GetBool(string key) {
-            var v = pref.GetBoolean(key, (bool)defaults[key]);
-            return v;
+            return pref.GetBoolean(key, (bool)defaults[key]);
         }
 
         public void SetBool(string key, bool value) {
@@ -59,9 +56,7 @@ namespace BelraVel.Droid {
             // Doubles are kept as floats, so they come back rounded to single precision; the
             // default must therefore be a boxed float, as an unboxing cast to float fails on a
             // boxed double.
-            var v = pref.GetFloat(key, (float)defaults[key]);
-            return v;
-
+            return pref.GetFloat(key, (float)defaults[key]);
         }
 
         public void SetDouble(string key, double value) {
@@ -71,8 +66,7 @@ namespace BelraVel.Droid {
         }
 
         public float GetFloat(string key) {
-            var v = pref.GetFloat(key, (float)defaults[key]);
-            return v;
+            return pref.GetFloat(key, (float)defaults[key]);
         }
 
         public void SetFloat(string key, float value) {

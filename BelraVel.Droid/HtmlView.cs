@@ -28,7 +28,7 @@ namespace BelraVel.Droid
 			this.webView.SetWebChromeClient(new WebChromeClient());
 			this.webViewId = (ServiceContainer.Resolve<IGuiService>() as DroidGuiService).RegisterWebView(this.webView);
 			this.scriptHandler = new BelraVelJavaScriptInterface(base.Context, this);
-			this.webView.AddJavascriptInterface((Java.Lang.Object)this.scriptHandler, "repappbridge");
+			this.webView.AddJavascriptInterface(this.scriptHandler, "repappbridge");
 			this.webView.Settings.AllowUniversalAccessFromFileURLs = false;
 
 			this.webView.Settings.MediaPlaybackRequiresUserGesture = false;

@@ -101,18 +101,18 @@ namespace BelraVel.Droid
 		{
 			int screenWidth = WindowManager.DefaultDisplay.Width;
 			int screenHeight = WindowManager.DefaultDisplay.Height;
-			float screenProportion = (float)screenWidth / (float)screenHeight;
+			float screenProportion = (float)screenWidth / screenHeight;
 
 			ViewGroup.LayoutParams lp = videoView.LayoutParameters;
 
 			if (this.videoProportion > screenProportion)
 			{
 				lp.Width = screenWidth;
-				lp.Height = (int)((float)screenWidth / this.videoProportion);
+				lp.Height = (int)(screenWidth / this.videoProportion);
 			}
 			else
 			{
-				lp.Width = (int)(this.videoProportion * (float)screenHeight);
+				lp.Width = (int)(this.videoProportion * screenHeight);
 				lp.Height = screenHeight;
 			}
 
@@ -126,7 +126,7 @@ namespace BelraVel.Droid
 		{
 			videoWidth = mp.VideoWidth;
 			videoHeight = mp.VideoHeight;
-			this.videoProportion = (float)videoWidth / (float)videoHeight;
+			this.videoProportion = (float)videoWidth / videoHeight;
 			this.ResizeVideo();
 		}
 

@@ -13,8 +13,6 @@ public static class HttpClientExtensions
 	{
 		// The body is compact UTF-8 JSON. A non-success status is returned rather than thrown, so
 		// callers must check it.
-		var response = await client.PostAsync(requestUri, new StringContent(json.ToString(Formatting.None), Encoding.UTF8, "application/json"));
-
-		return response;
+		return await client.PostAsync(requestUri, new StringContent(json.ToString(Formatting.None), Encoding.UTF8, "application/json"));
 	}
 }

@@ -735,8 +735,8 @@ namespace BelraVel
 				
 			// For 3 of 8 bytes this gives (int)37.5 = 37. A total of 0 shows 0% so there is no
 			// division by zero.
-			int percentage = totalBytes > 0 ? (int)((double)((double)downloadedBytes / (double)totalBytes) * 100) : 0;
-			RefreshSyncStatus("running", percentage, $"{percentage}% ({(int)(downloadedBytes / div)}/{(int)(totalBytes / div) + unit})");
+			int percentage = totalBytes > 0 ? (int)((double)downloadedBytes / totalBytes * 100) : 0;
+			RefreshSyncStatus("running", percentage, $"{percentage}% ({downloadedBytes / div}/{totalBytes / div + unit})");
 		}
 
 		private void ProcessContentsWithFiles()
@@ -1204,10 +1204,7 @@ namespace BelraVel
 							}
 							else
 							{
-								var data = new byte[read];
-								buffer.ToList().CopyTo(0, data, 0, read);
-
-								await output.WriteAsync(data, 0, read);
+								await output.WriteAsync(buffer, 0, read);
 
 								totalRead += read;
 
@@ -1251,7 +1248,7 @@ namespace BelraVel
 				{
 					if (progress != null)
 					{
-						progress(((double)downloaded / (double)total) * 100);
+						progress((double)downloaded / total * 100);
 					}
 				}, CancellationToken.None);
 			while (!fileDownloaded)
@@ -1262,7 +1259,7 @@ namespace BelraVel
 					{
 						if (progress != null)
 						{
-							progress(((double)downloaded / (double)total) * 100);
+							progress((double)downloaded / total * 100);
 						}
 					}, CancellationToken.None);
 			}

@@ -72,7 +72,6 @@ namespace BelraVel
             {
                 if (_user == null)
                 {
-                    var u = Database.db.Table<User>().ToList();
                     var currentuser = secureValueStorage.GetString("currentuser");
                     if (!string.IsNullOrEmpty(currentuser))
                     {
