@@ -40,22 +40,17 @@ namespace BelraVel.Droid
             long total = 0;
             long free = 0;
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 18)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.JellyBeanMr2)
             {
-                var blockSize = statSD.BlockSizeLong;
                 total = statSD.BlockCountLong * statSD.BlockSizeLong;
                 free = statSD.AvailableBlocksLong * statSD.BlockSizeLong;
-                var freeBlocks = statSD.FreeBlocksLong;
-                var blockSize2 = statSD.BlockSizeLong;
             }
             else
             {
-                total = (long)statSD.BlockCount * (long)statSD.BlockSize;
-                free = (long)statSD.AvailableBlocks * (long)statSD.BlockSize;
-                var freeBlocks = (long)statSD.FreeBlocks;
-                var blockSize2 = (long)statSD.BlockSize;
+                total = (long)statSD.BlockCount * statSD.BlockSize;
+                free = (long)statSD.AvailableBlocks * statSD.BlockSize;
             }
-            var j = JObject.FromObject(new
+            return JObject.FromObject(new
             {
                 AppVersion,
                 InstallationId = ValueStorageService.DefaultService.InstallationId,
@@ -72,7 +67,6 @@ namespace BelraVel.Droid
                 TotalStorage = total,
                 FreeStorage = free
             });
-            return j;
         }
 
         public string AppVersion
@@ -95,8 +89,7 @@ namespace BelraVel.Droid
         {
             Activity.RunOnUiThread(() =>
             {
-                var isMethodManager = (Activity.GetSystemService(Context.InputMethodService) as InputMethodManager);
-                isMethodManager.HideSoftInputFromWindow(Activity.Window.DecorView.WindowToken, HideSoftInputFlags.None);
+                (Activity.GetSystemService(Context.InputMethodService) as InputMethodManager).HideSoftInputFromWindow(Activity.Window.DecorView.WindowToken, HideSoftInputFlags.None);
             });
         }
 
@@ -145,8 +138,7 @@ namespace BelraVel.Droid
         {
             get
             {
-                var cm = (Activity.GetSystemService("connectivity") as ConnectivityManager);
-                var ni = cm.ActiveNetworkInfo;
+                var ni = (Activity.GetSystemService(Context.ConnectivityService) as ConnectivityManager).ActiveNetworkInfo;
                 if (ni != null)   /* there is default network */
                 {
                     if (ni.IsConnected)  /* and it's connected! */

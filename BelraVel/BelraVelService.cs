@@ -208,7 +208,7 @@ namespace BelraVel
             var userId = UserService.DefaultService.CurrentUser.id;
             foreach (var attachment in attachmentsJson ?? new JArray())
             {
-                var entry = Database.db.Table<Models.File> ().SingleOrDefault (p => p.userid == userId && p.type == 2 && p.name == attachment.Value<string>());
+                var entry = Database.db.Table<Models.File> ().SingleOrDefault (p => p.userid == userId && p.type == (int)BelraVel_File.Media && p.name == attachment.Value<string>());
                 if (entry != null)
                 {
                     var name = entry.name + entry.ext;
@@ -219,8 +219,7 @@ namespace BelraVel
                     }
                 }
             }
-            var res = await GuiService.SendMail(to, subject, body, isHtml, attachments, PathService.RootFolder);
-            return res;
+            return await GuiService.SendMail(to, subject, body, isHtml, attachments, PathService.RootFolder);
         }
 
     }

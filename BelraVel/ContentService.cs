@@ -65,7 +65,7 @@ namespace BelraVel
 		public bool ShowMediaFile(string name)
 		{
             var userId = UserService.DefaultService.CurrentUser.id;
-            var file = Database.db.Table<BelraVel.Models.File>().SingleOrDefault(p => p.userid == userId && p.type == 2 && p.name == name);
+            var file = Database.db.Table<BelraVel.Models.File>().SingleOrDefault(p => p.userid == userId && p.type == (int)BelraVel_File.Media && p.name == name);
 			
 			if (file != null)
 			{

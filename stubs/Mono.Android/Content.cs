@@ -34,6 +34,7 @@ namespace Android.Content
 	public class Context : Java.Lang.Object
 	{
 		public const string InputMethodService = "input_method";
+		public const string ConnectivityService = "connectivity";
 
 		public Context()
 		{
@@ -90,7 +91,7 @@ namespace Android.Content
 			{
 				case InputMethodService:
 					return InputMethodManager.Instance;
-				case "connectivity":
+				case ConnectivityService:
 					return ConnectivityManager.Instance;
 				default:
 					return null;

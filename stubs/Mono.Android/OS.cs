@@ -36,6 +36,7 @@ namespace Android.OS
 
 	public enum BuildVersionCodes
 	{
+		JellyBeanMr2 = 18,
 		P = 28
 	}
 
@@ -66,11 +67,9 @@ namespace Android.OS
 		public long BlockSizeLong => Block;
 		public long BlockCountLong => drive.TotalSize / Block;
 		public long AvailableBlocksLong => drive.AvailableFreeSpace / Block;
-		public long FreeBlocksLong => drive.TotalFreeSpace / Block;
 		public int BlockSize => (int)BlockSizeLong;
 		public int BlockCount => (int)BlockCountLong;
 		public int AvailableBlocks => (int)AvailableBlocksLong;
-		public int FreeBlocks => (int)FreeBlocksLong;
 	}
 
 	public sealed class Looper : Java.Lang.Object
