@@ -10,7 +10,7 @@ using Xunit;
 namespace BelraVel.Tests
 {
 	/// <summary>
-	/// The rules that the jobs rest on.
+	/// The rules that unzipping, the start content choice and InitValues rest on.
 	/// </summary>
 	public class RulesTests : AppTest
 	{

@@ -15,9 +15,9 @@ namespace BelraVel.Tests
 	/// <summary>
 	/// Launch, main start, login, settings, navigation, dialogs, URLs, device controls and logout.
 	/// </summary>
-	public class MainJobsTests : AppTest
+	public class MainTests : AppTest
 	{
-		public MainJobsTests(AppFixture app) : base(app)
+		public MainTests(AppFixture app) : base(app)
 		{
 		}
 

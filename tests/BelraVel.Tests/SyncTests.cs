@@ -10,9 +10,9 @@ namespace BelraVel.Tests
 	/// <summary>
 	/// Sync, start content, contents, media, tracking, mail and barcodes.
 	/// </summary>
-	public class SyncJobsTests : AppTest
+	public class SyncTests : AppTest
 	{
-		public SyncJobsTests(AppFixture app) : base(app)
+		public SyncTests(AppFixture app) : base(app)
 		{
 		}
 
