@@ -27,9 +27,7 @@ namespace BelraVel.Droid
 
 		public override ParcelFileDescriptor OpenFile(Uri uri, string mode)
 		{
-			int m = uriMatcher.Match(uri);
-
-			if (m == FILES)
+			if (uriMatcher.Match(uri) == FILES)
 			{
 				if (TempDict.ContainsKey(uri.LastPathSegment))
 				{
@@ -70,9 +68,7 @@ namespace BelraVel.Droid
 
 		public override ICursor Query(Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)
 		{
-			int i = uriMatcher.Match(uri);
-
-			if (i == FILES)
+			if (uriMatcher.Match(uri) == FILES)
 			{
 				if (TempDict.ContainsKey(uri.LastPathSegment))
 				{
